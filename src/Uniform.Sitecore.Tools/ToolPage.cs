@@ -41,7 +41,7 @@ namespace Uniform.Sitecore.Tools
     public void Page_Load(object o, EventArgs e)
     {
       var timer = Stopwatch.StartNew();
-      using (var logger = HttpResponseLogger.Create("BuildPackage", Context, timer))
+      using (var logger = HttpResponseLogger.Create(LoggerName, Context, timer))
       {
         try
         {

@@ -12,9 +12,9 @@ namespace Uniform.Sitecore.Tools
 {
     public class RebuildIndexes : ToolPage
     {
-        protected override string LoggerName { get; } = "BuildPackage";
+        protected override string LoggerName { get; } = "RebuildIndexes";
 
-        protected override string OperationName { get; } = "Building package";
+        protected override string OperationName { get; } = "Rebuilding indexes";
 
         private const int PollingIntervalSec = 10;
 

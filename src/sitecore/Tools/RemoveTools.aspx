@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="Uniform.Sitecore.Tools.RemoveTools" %>
