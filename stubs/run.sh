@@ -29,7 +29,8 @@ DocumentRoot $SITE
 MonoServerPath default /usr/bin/mod-mono-server4
 MonoApplications default "/:$SITE"
 MonoUnixSocket default $RUN/mod_mono
-MonoSetEnv default UNIFORM_API_TOKEN=$UNIFORM_API_TOKEN
+# Mono restarts the site when bin/ changes, aborting the request; RemoveTools deletes DLLs mid-request.
+MonoSetEnv default UNIFORM_API_TOKEN=$UNIFORM_API_TOKEN;MONO_MANAGED_WATCHER=disabled
 <Location />
   SetHandler mono
 </Location>
