@@ -102,7 +102,7 @@ public class ToolsTests : IClassFixture<SiteFixture>
     {
         var file = Path.Combine(site.SiteDir, "App_Config", "Include", "Rainbow.config");
         var original = File.ReadAllText(file);
-        Assert.Contains("Building package has been completed.", BuildPackage("install.zip", "files=/App_Config/Include/Rainbow.config"));
+        Assert.Contains("Building package has been completed.", BuildPackage("install.zip", "items=master/sitecore/content/Home/*&files=/App_Config/Include/Rainbow.config"));
         File.WriteAllText(file, "changed");
 
         var dir = Path.Combine(site.SiteDir, "upload");
