@@ -39,6 +39,7 @@ CONF
 echo "Site folder: $SITE"
 echo "URL: http://127.0.0.1:$PORT/Tools/"
 # Apache stops its whole process group when it stops, so it gets a session of its own.
+# Mono's server can outlive it, so it is stopped by its socket's name.
 setsid apache2 -DFOREGROUND -f "$RUN/httpd.conf" &
-trap "kill $!; wait $!; exit" TERM INT
+trap "kill $!; wait $!; pkill -f '$RUN/mod_mono'; exit" TERM INT
 wait
