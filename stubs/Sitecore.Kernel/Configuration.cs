@@ -36,7 +36,7 @@ namespace Sitecore.Configuration
         public static Database[] GetDatabases() => Databases;
 
         public static SiteContext GetSite(string name) =>
-            Config.Root.Element("sites")?.Elements("site").Any(x => (string)x.Attribute("name") == name) == true ? new SiteContext(name) : null;
+            Config.Root.Element("sites")?.Elements("site").Any(x => (string)x.Attribute("name") == name) == true ? new SiteContext() : null;
     }
 }
 
@@ -80,9 +80,6 @@ namespace Sitecore.Sites
 {
     public class SiteContext
     {
-        public SiteContext(string name) => Name = name;
-
-        public string Name { get; }
     }
 
     public class SiteContextSwitcher : IDisposable
@@ -103,10 +100,9 @@ namespace Sitecore.SecurityModel
 
 namespace Sitecore.Globalization
 {
+    // Items have no versions by language here, so a language is only a token.
     public class Language
     {
-        public string Name { get; private set; }
-
-        public static Language Parse(string name) => new Language { Name = name };
+        public static Language Parse(string name) => new Language();
     }
 }

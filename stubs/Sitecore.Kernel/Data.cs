@@ -54,7 +54,7 @@ namespace Sitecore.Data
         }
 
         // Creates the item, or updates the one with that ID, under the parent (null for a root item).
-        internal Item Put(ID id, string name, ID templateId, Item parent, IDictionary<string, string> fields = null)
+        internal Item Put(ID id, string name, ID templateId, Item parent, IDictionary<string, string> fields)
         {
             lock (items)
             {
@@ -66,10 +66,7 @@ namespace Sitecore.Data
                 item.Name = name;
                 item.TemplateID = templateId;
                 item.Parent = parent;
-                if (fields != null)
-                {
-                    item.Fields = new Dictionary<string, string>(fields, StringComparer.OrdinalIgnoreCase);
-                }
+                item.Fields = new Dictionary<string, string>(fields, StringComparer.OrdinalIgnoreCase);
 
                 return item;
             }
@@ -93,11 +90,11 @@ namespace Sitecore.Data
 
     public class ID
     {
-        public ID(Guid guid) => Guid = guid;
+        internal ID(Guid guid) => Guid = guid;
 
         public ID(string id) : this(Guid.Parse(id)) { }
 
-        public Guid Guid { get; }
+        internal Guid Guid { get; }
 
         public override string ToString() => Guid.ToString("B").ToUpperInvariant();
     }
@@ -106,7 +103,7 @@ namespace Sitecore.Data
     {
         public TemplateID(ID id) => ID = id;
 
-        public ID ID { get; }
+        internal ID ID { get; }
     }
 
     public class DatabaseSwitcher : IDisposable
@@ -135,15 +132,15 @@ namespace Sitecore.Data.Items
             ID = id;
         }
 
-        public Database Database { get; }
+        internal Database Database { get; }
 
         public ID ID { get; }
 
-        public string Name { get; internal set; }
+        internal string Name { get; set; }
 
-        public ID TemplateID { get; internal set; }
+        internal ID TemplateID { get; set; }
 
-        public Item Parent { get; internal set; }
+        internal Item Parent { get; set; }
 
         internal Dictionary<string, string> Fields { get; set; }
 

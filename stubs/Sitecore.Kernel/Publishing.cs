@@ -84,7 +84,7 @@ namespace Sitecore.ContentSearch
             Database = database;
         }
 
-        public string Name { get; }
+        internal string Name { get; }
 
         internal Database Database { get; }
     }

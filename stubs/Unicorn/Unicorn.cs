@@ -49,7 +49,7 @@ namespace Unicorn
     {
         internal Configuration(string name) => Name = name;
 
-        public string Name { get; }
+        internal string Name { get; }
     }
 
     public class SerializationHelper
