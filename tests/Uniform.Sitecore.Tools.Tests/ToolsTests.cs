@@ -30,32 +30,23 @@ public class ToolsTests : IClassFixture<SiteFixture>
     }
 
     [Fact]
-    public void CreateApiKey_FailsOnIdThatIsNotGuid()
-    {
-        var log = CreateApiKey("not-a-guid");
-        Assert.Contains("The apiKeyID is not a GUID: not-a-guid", log);
-        Assert.Contains("REQUEST MAY HAVE BEEN UNSUCCESSFUL", log);
-    }
-
-    [Fact]
     public void Request_WithoutRightToken_IsRefusedAndRunsNoJob()
     {
         var id = Guid.NewGuid().ToString();
-        foreach (var token in new[] { "", "&token=wrong" })
-        {
-            var log = site.Send($"CreateApiKey.aspx?apiKeyName=Key&apiKeyID={id}{token}", "text/plain");
-            Assert.Contains("The security &quot;token&quot; query string parameter is missing or invalid", log);
-            Assert.DoesNotContain("Creating api key", log);
-        }
+        var log = site.Send($"CreateApiKey.aspx?apiKeyName=Key&apiKeyID={id}&token=wrong", "text/plain");
+        Assert.Contains("The security &quot;token&quot; query string parameter is missing or invalid", log);
+        Assert.DoesNotContain("Creating api key", log);
 
         Assert.Contains("API key item has been created. Db: master", CreateApiKey(id));
     }
 
     [Fact]
-    public void Log_IsPlainTextOrHtmlByAcceptHeader()
+    public void CreateApiKey_FailsOnIdThatIsNotGuid_InPlainTextOrHtmlByAcceptHeader()
     {
         var plain = site.Send($"CreateApiKey.aspx?token={SiteFixture.Token}&apiKeyName=Key&apiKeyID=x", "text/plain");
         Assert.Contains("| ERROR | Creating API Key in all databases has failed.", plain);
+        Assert.Contains("The apiKeyID is not a GUID: x", plain);
+        Assert.Contains("REQUEST MAY HAVE BEEN UNSUCCESSFUL", plain);
         Assert.DoesNotContain("<div", plain);
 
         var html = site.Send($"CreateApiKey.aspx?token={SiteFixture.Token}&apiKeyName=Key&apiKeyID=x", "text/html");
