@@ -106,17 +106,17 @@ namespace Uniform.Sitecore.Tools
     }
 
     /// <summary>
-    /// Verify that the security token is correct if provided
+    /// Verify that the security token is configured and correct
     /// </summary>
     /// <param name="queryString">The query string.</param>
-    /// <returns>True when the token is not configured or matches.</returns>
+    /// <returns>True when the token is configured and matches.</returns>
     /// <exception cref="SecurityException">The security &quot;token&quot; query string parameter is missing or invalid</exception>
     private static bool VerifySecurityToken(NameValueCollection queryString)
     {
       var token1 = string.IsNullOrWhiteSpace(SecurityToken);
       var token2 = queryString["token"] != SecurityToken;
 
-      if (!token1 && token2)
+      if (token1 || token2)
       {
         throw new SecurityException("The security \"token\" query string parameter is missing or invalid");
       }

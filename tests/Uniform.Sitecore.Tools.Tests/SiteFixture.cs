@@ -9,7 +9,7 @@ using Xunit;
 namespace Uniform.Sitecore.Tools.Tests;
 
 // Starts the stand-in website with stubs/run.sh on a free loopback port and stops it at the end.
-public sealed class SiteFixture : IDisposable
+public class SiteFixture : IDisposable
 {
     public const string Token = "test-token";
 
@@ -17,7 +17,11 @@ public sealed class SiteFixture : IDisposable
 
     private readonly HttpClient client;
 
-    public SiteFixture()
+    public SiteFixture() : this(Token)
+    {
+    }
+
+    protected SiteFixture(string token)
     {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "stubs", "run.sh")))
@@ -31,7 +35,7 @@ public sealed class SiteFixture : IDisposable
         listener.Stop();
 
         var start = new ProcessStartInfo("bash", $"{root}/stubs/run.sh {port} {SiteDir}");
-        start.Environment["UNIFORM_API_TOKEN"] = Token;
+        start.Environment["UNIFORM_API_TOKEN"] = token;
         process = Process.Start(start);
         client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/Tools/"), Timeout = TimeSpan.FromMinutes(3) };
 
@@ -67,5 +71,13 @@ public sealed class SiteFixture : IDisposable
     {
         Process.Start("kill", process.Id.ToString()).WaitForExit();
         process.WaitForExit();
+    }
+}
+
+// A site with no token configured.
+public sealed class NoTokenSiteFixture : SiteFixture
+{
+    public NoTokenSiteFixture() : base("")
+    {
     }
 }

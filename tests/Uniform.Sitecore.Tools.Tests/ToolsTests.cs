@@ -78,8 +78,11 @@ public class ToolsTests : IClassFixture<SiteFixture>
     }
 
     [Fact]
-    public void BuildPackage_FailsOnMissingFileOrParameter()
+    public void BuildPackage_FailsOnMissingFileOrParameterOrPathOutsidePackageFolder()
     {
+        Assert.Contains("Attempt to write package outside of package folder", BuildPackage("../outside.zip", "items=master/sitecore/content/Home"));
+        Assert.False(File.Exists(Path.Combine(site.SiteDir, "App_Data", "outside.zip")));
+
         Assert.Contains("The path does not exist: /App_Config/Missing.config", BuildPackage("missing.zip", "files=/App_Config/Missing.config"));
 
         var log = site.Run("BuildPackage", "packageFileName=noname.zip&author=a");
@@ -100,6 +103,14 @@ public class ToolsTests : IClassFixture<SiteFixture>
         Directory.CreateDirectory(dir);
         File.SetUnixFileMode(dir, (UnixFileMode)0b111_111_111); // the site's user removes the package
         File.Move(Path.Combine(site.SiteDir, "App_Data", "packages", "install.zip"), Path.Combine(dir, "install.zip"));
+
+        // a path not starting with a slash, resolved from the server's working folder, may not leave the site
+        var outside = site.SiteDir + "-outside";
+        Directory.CreateDirectory(outside);
+        File.Copy(Path.Combine(dir, "install.zip"), Path.Combine(outside, "install.zip"));
+        var refused = site.Run("InstallPackages", $"dir=../../../../../..{outside}");
+        Assert.Contains("Attempt to use directory outside of website root", refused);
+        Assert.DoesNotContain("Installing Sitecore package", refused);
 
         var log = site.Run("InstallPackages", "dir=/upload&clean=packages");
         Assert.Contains("Installing Sitecore package: install.zip", log);

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security;
 using System.Web;
 using Sitecore;
 using Sitecore.Configuration;
@@ -31,6 +32,11 @@ namespace Uniform.Sitecore.Tools
             using (new DatabaseSwitcher(Factory.GetDatabase("core")))
             {
                 var packagePath = MainUtil.MakeFilePath(Settings.PackagePath, packageFileName);
+                if (!Path.GetFullPath(packagePath).StartsWith(Path.GetFullPath(Settings.PackagePath).TrimEnd('/', '\\') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new SecurityException("Attempt to write package outside of package folder");
+                }
+
                 using (var writer = new PackageWriter(packagePath))
                 {
                     var project = GetProject();

@@ -32,9 +32,9 @@ namespace Uniform.Sitecore.Tools
                 {
                     dir = Settings.PackagePath;
                 }
-                else if (dir.StartsWith("/"))
+                else
                 {
-                    dir = Server.MapPath(dir);
+                    dir = Path.GetFullPath(dir.StartsWith("/") ? Server.MapPath(dir) : dir);
                     if (!dir.StartsWith(sitecoreRoot, StringComparison.OrdinalIgnoreCase))
                     {
                         throw new SecurityException("Attempt to use directory outside of website root");

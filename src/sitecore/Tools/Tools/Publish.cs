@@ -54,6 +54,11 @@ namespace Uniform.Sitecore.Tools
             {
                 throw new InvalidOperationException("Publish has been interrupted");
             }
+
+            if (!publishingStatus.IsDone)
+            {
+                throw new TimeoutException("The 300s timeout has been exceeded, but publish is not done yet.");
+            }
         }
     }
 }
