@@ -36,9 +36,9 @@ namespace Uniform.Sitecore.Tools
     internal abstract void Execute(HttpResponseLogger logger, Stopwatch timer);
 
     /// <summary>Handles the Load event of the Page control.</summary>
-    /// <param name="o">An <see cref="T:System.Object"></see> that contains the event data.</param>
+    /// <param name="sender">An <see cref="T:System.Object"></see> that contains the event data.</param>
     /// <param name="e">An <see cref="T:System.EventArgs"></see> object that contains the event data.</param>
-    public void Page_Load(object o, EventArgs e)
+    public void Page_Load(object sender, EventArgs e)
     {
       var timer = Stopwatch.StartNew();
       using (var logger = HttpResponseLogger.Create(LoggerName, Context, timer))
@@ -113,10 +113,7 @@ namespace Uniform.Sitecore.Tools
     /// <exception cref="SecurityException">The security &quot;token&quot; query string parameter is missing or invalid</exception>
     private static bool VerifySecurityToken(NameValueCollection queryString)
     {
-      var token1 = string.IsNullOrWhiteSpace(SecurityToken);
-      var token2 = queryString["token"] != SecurityToken;
-
-      if (token1 || token2)
+      if (string.IsNullOrWhiteSpace(SecurityToken) || queryString["token"] != SecurityToken)
       {
         throw new SecurityException("The security \"token\" query string parameter is missing or invalid");
       }
