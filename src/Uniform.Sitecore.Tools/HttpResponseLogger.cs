@@ -162,9 +162,9 @@ namespace Uniform.Sitecore.Tools
     }
 
     /// <summary>Writes the specified level.</summary>
-    /// <param name="v">The level.</param>
+    /// <param name="level">The level.</param>
     /// <param name="message">The message.</param>
-    internal abstract void Write(string v, string message);
+    internal abstract void Write(string level, string message);
 
     /// <summary>Creates the specified job name.</summary>
     /// <param name="jobName">Name of the job.</param>

@@ -33,11 +33,11 @@ namespace Uniform.Sitecore.Tools
                     break;
             }
 
-            const string timeout = "<script>window.scrollTo(0,document.body.scrollHeight);</script>";
+            const string scrollScript = "<script>window.scrollTo(0,document.body.scrollHeight);</script>";
             var encodedMessage = HttpUtility.HtmlEncode(message)
                 .Replace("\r\n", "\n")
                 .Replace("\n", "<br />&nbsp;&nbsp;&nbsp;&nbsp;" + "&nbsp;&nbsp;&nbsp;&nbsp;" + "&nbsp;&nbsp;&nbsp;&nbsp;" + "&nbsp;&nbsp;&nbsp;&nbsp;" + "&nbsp;|&nbsp;");
-            DoWrite($"<div style=\"font-family: Courier New;white-space: nowrap;{color}\">{DateTime.Now:hh:mm:ss} | {ReplaceSpaces(level)} | {encodedMessage} {timeout}</div>");
+            DoWrite($"<div style=\"font-family: Courier New;white-space: nowrap;{color}\">{DateTime.Now:hh:mm:ss} | {ReplaceSpaces(level)} | {encodedMessage} {scrollScript}</div>");
         }
 
         private string ReplaceSpaces(string level)

@@ -141,9 +141,9 @@ namespace Uniform.Sitecore.Tools
             return itemSource;
         }
 
-        private static Item GetItem(string x)
+        private static Item GetItem(string path)
         {
-            var clearPath = x.TrimEnd('*').Trim('/');
+            var clearPath = path.TrimEnd('*').Trim('/');
             var db = Factory.GetDatabase(clearPath.Substring(0, clearPath.IndexOf('/')));
             var itemPath = clearPath.Substring(clearPath.IndexOf('/'));
             var item = db.GetItem(itemPath) ?? throw new InvalidOperationException("Cannot find item: " + clearPath);

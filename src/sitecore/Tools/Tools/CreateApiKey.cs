@@ -33,15 +33,15 @@ namespace Uniform.Sitecore.Tools
                     }
 
                     logger.Info("Creating api key in " + db.Name + "...", this);
-                    var apiKey = db.GetItem("{A6868D65-D612-401F-A40A-CD5BA0857B81}");
-                    if (apiKey == null)
+                    var apiKeyTemplate = db.GetItem("{A6868D65-D612-401F-A40A-CD5BA0857B81}");
+                    if (apiKeyTemplate == null)
                     {
                         logger.Info("Skipping creating api key in " + db.Name + " (template is missing)", this);
                         continue;
                     }
 
                     var apiKeysRoot = db.GetItem("{59B41B5F-E22E-460B-941E-FB64FE8DA8FC}") ?? throw new InvalidOperationException("root");
-                    var item = apiKeysRoot.Add(apiKeyName, new TemplateID(apiKey.ID), new ID(apiKeyId)) ?? throw new InvalidOperationException("Failed to create an item");
+                    var item = apiKeysRoot.Add(apiKeyName, new TemplateID(apiKeyTemplate.ID), new ID(apiKeyId)) ?? throw new InvalidOperationException("Failed to create an item");
                     item.Editing.BeginEdit();
                     item["CORS Origins"] = "*";
                     item["AllowedControllers"] = "*";

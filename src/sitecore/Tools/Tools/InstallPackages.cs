@@ -47,8 +47,8 @@ namespace Uniform.Sitecore.Tools
                     filter = "*.zip";
                 }
 
-                var installationPackagePath = Directory.GetFiles(dir, filter, SearchOption.AllDirectories);
-                if (installationPackagePath.Length == 0)
+                var installationPackagePaths = Directory.GetFiles(dir, filter, SearchOption.AllDirectories);
+                if (installationPackagePaths.Length == 0)
                 {
                     var msg = "Directory is empty";
                     var dirContents = Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Select(x => Path.GetFullPath(x).Substring(dir.Length).Trim('\\')).ToArray();
@@ -60,7 +60,7 @@ namespace Uniform.Sitecore.Tools
                     throw new UnsuccessfulRequestException();
                 }
 
-                foreach (var path in installationPackagePath)
+                foreach (var path in installationPackagePaths)
                 {
                     this.InstallPackage(path, logger);
                 }
